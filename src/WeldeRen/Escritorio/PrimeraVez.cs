@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace WeldeRen.Escritorio;
@@ -19,6 +20,34 @@ internal sealed class PrimeraVez : Form
     /// <summary>La dirección del servidor encontrado. Sólo significativa cuando el formulario se cerró
     /// con «Entrar» (DialogResult.OK); al saltar queda vacía y el DialogResult es DialogResult.Cancel.</summary>
     public string Elegida { get; private set; } = "";
+
+    public PrimeraVez()
+    {
+        Text = "weldeRen: enlazar esta computadora";
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = MinimizeBox = false;
+        StartPosition = FormStartPosition.CenterScreen;
+        ClientSize = new Size(540, 360);
+
+        var pregunta = new Label { Text = "¿Qué es esta computadora?", Location = new Point(16, 14), AutoSize = true };
+        _servidor = new RadioButton { Text = "El servidor de la farmacia", Location = new Point(24, 36), AutoSize = true };
+        _terminal = new RadioButton { Text = "Una terminal (caja) que abre la pantalla del servidor", Location = new Point(24, 60), AutoSize = true, Checked = true };
+        var rotulo = new Label { Text = "Licencia de la sucursal (bastan sus 4 últimos; vacía si sólo hay un servidor):", Location = new Point(16, 94), AutoSize = true };
+        _licencia = new TextBox { Location = new Point(16, 114), Width = 508 };
+        _estado = new Label { Location = new Point(16, 146), Size = new Size(508, 130) };
+        _manual = new TextBox { Location = new Point(16, 282), Width = 508, Visible = false };
+        _buscar = new Button { Text = "Buscar", Location = new Point(16, 318), Width = 100 };
+        _entrar = new Button { Text = "Entrar", Location = new Point(316, 318), Width = 100, Enabled = false };
+        _saltar = new Button { Text = "Saltar", Location = new Point(424, 318), Width = 100 };
+
+        // Los dos botones de radio son un solo grupo: basta escuchar uno.
+        _terminal.CheckedChanged += PonerServidorOTerminal;
+        _buscar.Click += Buscar_Click;
+        _entrar.Click += Entrar_Click;
+        _saltar.Click += Saltar_Click;
+        FormClosing += PrimeraVez_FormClosing;
+        Controls.AddRange(new Control[] { pregunta, _servidor, _terminal, rotulo, _licencia, _estado, _manual, _buscar, _entrar, _saltar });
+    }
 
     private async Task Buscar()
     {
