@@ -30,13 +30,14 @@ internal static class Program
             using var primeraVez = new PrimeraVez();
             if (primeraVez.ShowDialog() != DialogResult.OK) return;
             direccion = primeraVez.Elegida;
-        }
 
-        // La huella del servidor que contesta en esa dirección, para reconocerlo la próxima vez.
-        // Task.Run: tras PrimeraVez, el await volvería a este hilo, que está aquí esperando.
-        using (var http = new HttpClient())
+            // La huella del servidor que contesta en esa dirección, para reconocerlo la próxima vez
+            // (el de la última vez ya tiene la suya guardada). Task.Run: tras PrimeraVez, el await
+            // volvería a este hilo, que está aquí esperando.
+            using var http = new HttpClient();
             if (Task.Run(() => BuscadorDeServidor.Preguntar(http, direccion, CancellationToken.None)).GetAwaiter().GetResult() is { } servidor)
                 ServidorDeSiempre.GuardarIdentidad(carpeta, ServidorDeSiempre.Identidad(servidor.Nombre, servidor.Licencia4));
+        }
         ServidorDeSiempre.GuardarDireccion(carpeta, direccion);
         Application.Run(new Ventana(direccion));
     }
