@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -19,6 +20,26 @@ internal static class Ayuda
     {
         var direccion = "http://127.0.0.1:" + PuertoLibre();
         WeldeRen.Central.Central.Escuchar(direccion + "/", nombre, licencia4);
+        return direccion;
+    }
+
+    /// <summary>Otra computadora en 127.0.0.1 que contesta <paramref name="json"/> a todo: su dirección.</summary>
+    internal static string AbrirOtra(string json)
+    {
+        var direccion = "http://127.0.0.1:" + PuertoLibre();
+        var escucha = new HttpListener();
+        escucha.Prefixes.Add(direccion + "/");
+        escucha.Start();
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                var pedido = await escucha.GetContextAsync();
+                var cuerpo = Encoding.UTF8.GetBytes(json);
+                pedido.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                pedido.Response.Close();
+            }
+        });
         return direccion;
     }
 

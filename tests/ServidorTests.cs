@@ -23,7 +23,8 @@ public sealed class ServidorTests : IDisposable
     [Fact]
     public async Task BuscarConLicenciaDaSoloEseServidorYSinEllaTodos()
     {
-        var direcciones = new[] { Norte, "http://127.0.0.1:" + Ayuda.PuertoLibre(), Sur };
+        // Una que contesta JSON que no es un objeto se salta, sin tumbar la búsqueda.
+        var direcciones = new[] { Norte, "http://127.0.0.1:" + Ayuda.PuertoLibre(), Ayuda.AbrirOtra("[]"), Sur };
 
         var conLicencia = await BuscadorDeServidor.Buscar("7B31", direcciones, CancellationToken.None);
         var todos = await BuscadorDeServidor.Buscar("", direcciones, CancellationToken.None);

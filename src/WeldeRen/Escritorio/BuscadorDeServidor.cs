@@ -85,7 +85,8 @@ internal static class BuscadorDeServidor
     internal static async Task<ServidorEncontrado?> Preguntar(HttpClient http, string direccion, CancellationToken parar)
     {
         // The HttpClient timeout shows up as TaskCanceledException and a stopped scan as
-        // OperationCanceledException; both end as null.
+        // OperationCanceledException; both end as null. So does JSON that is not an object or
+        // has a field that is not a string (InvalidOperationException).
         try
         {
             using var respuesta = await http.GetAsync(direccion + "/api/encuentrame", parar);
@@ -95,7 +96,7 @@ internal static class BuscadorDeServidor
             var licencia4 = json.RootElement.TryGetProperty("licencia4", out var l) ? (l.GetString() ?? "").ToUpperInvariant() : "";
             return new ServidorEncontrado(direccion, nombre, licencia4);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or OperationCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or OperationCanceledException or InvalidOperationException)
         { return null; }   // no hay nadie, o no contestó a tiempo, o no es un servidor de weldeRen
     }
 
