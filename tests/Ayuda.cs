@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -27,19 +26,7 @@ internal static class Ayuda
     internal static string AbrirOtra(string json)
     {
         var direccion = "http://127.0.0.1:" + PuertoLibre();
-        var escucha = new HttpListener();
-        escucha.Prefixes.Add(direccion + "/");
-        escucha.Start();
-        Task.Run(async () =>
-        {
-            while (true)
-            {
-                var pedido = await escucha.GetContextAsync();
-                var cuerpo = Encoding.UTF8.GetBytes(json);
-                pedido.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
-                pedido.Response.Close();
-            }
-        });
+        WeldeRen.Central.Central.Escuchar(direccion + "/", _ => ("application/json", json));
         return direccion;
     }
 

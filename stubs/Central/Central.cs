@@ -20,11 +20,17 @@ public static class Central
     /// <summary>Empieza a contestar en <paramref name="prefijo"/> (termina en «/»); para al cerrarlo.</summary>
     public static HttpListener Escuchar(string prefijo, string nombre, string licencia4)
     {
+        var encuentrame = JsonSerializer.Serialize(new { nombre, licencia4 = licencia4.ToUpperInvariant() });
+        var pagina = $"<html><body><h1>{WebUtility.HtmlEncode(nombre)}</h1><p>La central de weldeRen.</p></body></html>";
+        return Escuchar(prefijo, ruta => ruta == "/api/encuentrame" ? ("application/json", encuentrame) : ("text/html; charset=utf-8", pagina));
+    }
+
+    /// <summary>Contesta cada pedido con el tipo y el texto que da <paramref name="contestar"/> para su ruta.</summary>
+    public static HttpListener Escuchar(string prefijo, Func<string, (string Tipo, string Texto)> contestar)
+    {
         var escucha = new HttpListener();
         escucha.Prefixes.Add(prefijo);
         escucha.Start();
-        var encuentrame = JsonSerializer.Serialize(new { nombre, licencia4 = licencia4.ToUpperInvariant() });
-        var pagina = $"<html><body><h1>{WebUtility.HtmlEncode(nombre)}</h1><p>La central de weldeRen.</p></body></html>";
         Task.Run(async () =>
         {
             while (true)
@@ -32,9 +38,9 @@ public static class Central
                 HttpListenerContext pedido;
                 try { pedido = await escucha.GetContextAsync(); }
                 catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }   // la cerraron
-                bool esEncuentrame = pedido.Request.Url.AbsolutePath == "/api/encuentrame";
-                var cuerpo = Encoding.UTF8.GetBytes(esEncuentrame ? encuentrame : pagina);
-                pedido.Response.ContentType = esEncuentrame ? "application/json" : "text/html; charset=utf-8";
+                var (tipo, texto) = contestar(pedido.Request.Url.AbsolutePath);
+                var cuerpo = Encoding.UTF8.GetBytes(texto);
+                pedido.Response.ContentType = tipo;
                 pedido.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
                 pedido.Response.Close();
             }
