@@ -23,7 +23,7 @@ internal static class ServidorDeSiempre
     /// huella coincide con la guardada; null si no hay ninguno, si no hay nada guardado o si
     /// ninguno coincide.
     /// </summary>
-    internal static string? Escoger(IEnumerable<(string Direccion, string Central, string? Licencia4)> hallados, string? identidadGuardada)
+    internal static string? Escoger(IEnumerable<(string Direccion, string Nombre, string? Licencia4)> hallados, string? identidadGuardada)
     {
         var lista = hallados
             .OrderBy(h => h.Direccion.StartsWith("http://26.", System.StringComparison.Ordinal) ? 1 : 0)
@@ -38,7 +38,7 @@ internal static class ServidorDeSiempre
 
         // The name is trimmed but keeps its case, while the licence is uppercased. For example, ("
         // Norte ", "ab1c") gives "Norte|AB1C".
-        return lista.Where(h => Identidad(h.Central, h.Licencia4) == guardada)
+        return lista.Where(h => Identidad(h.Nombre, h.Licencia4) == guardada)
             .Select(h => h.Direccion).FirstOrDefault();
     }
 
