@@ -49,7 +49,7 @@ internal sealed class PuenteDeImpresion
         _web.WebMessageReceived += async (_, e) => await Recibir(e);
     }
 
-    private async System.Threading.Tasks.Task Recibir(CoreWebView2WebMessageReceivedEventArgs e)
+    private async Task Recibir(CoreWebView2WebMessageReceivedEventArgs e)
     {
         // Messages whose source is not the central get no reply at all.
         if (!ImpresionLocal.EsDeLaCentral(e.Source, _origen)) return; // sólo del servidor
@@ -88,7 +88,7 @@ internal sealed class PuenteDeImpresion
 
     private static string[] Instaladas() => PrinterSettings.InstalledPrinters.Cast<string>().ToArray();
 
-    private async System.Threading.Tasks.Task<Dictionary<string, object?>> Atender(string op, JsonElement pedido)
+    private async Task<Dictionary<string, object?>> Atender(string op, JsonElement pedido)
     {
         // Web defaults make property names case-insensitive when the config is read.
         var opciones = new JsonSerializerOptions(JsonSerializerDefaults.Web);
@@ -176,7 +176,7 @@ internal sealed class PuenteDeImpresion
         pedido.TryGetProperty("tipo", out var t) ? t.GetString() ?? "" : "",
         pedido.TryGetProperty("altoPx", out var a) && a.ValueKind == JsonValueKind.Number ? a.GetDouble() : (double?)null);
 
-    private async System.Threading.Tasks.Task<CoreWebView2PrintStatus> Imprimir(AjustesDeImpresion a) =>
+    private async Task<CoreWebView2PrintStatus> Imprimir(AjustesDeImpresion a) =>
         await _web.PrintAsync(ArmarAjustes(_web.Environment, a));
 
     /// <summary>Los ajustes de impresión de WebView2 con lo calculado (separado para probarlo).</summary>

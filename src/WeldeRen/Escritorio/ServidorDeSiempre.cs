@@ -26,8 +26,8 @@ internal static class ServidorDeSiempre
     internal static string? Escoger(IEnumerable<(string Direccion, string Nombre, string? Licencia4)> hallados, string? identidadGuardada)
     {
         var lista = hallados
-            .OrderBy(h => h.Direccion.StartsWith("http://26.", System.StringComparison.Ordinal) ? 1 : 0)
-            .ThenBy(h => h.Direccion, System.StringComparer.Ordinal)
+            .OrderBy(h => h.Direccion.StartsWith("http://26.", StringComparison.Ordinal) ? 1 : 0)
+            .ThenBy(h => h.Direccion, StringComparer.Ordinal)
             .ToList();
         if (lista.Count == 0) return null;
 
