@@ -174,7 +174,7 @@ internal sealed class PuenteDeImpresion
     /// </summary>
     private static (string tipo, double? altoPx) Pedido(JsonElement pedido) => (
         pedido.TryGetProperty("tipo", out var t) ? t.GetString() ?? "" : "",
-        pedido.TryGetProperty("altoPx", out var a) && a.ValueKind == JsonValueKind.Number ? a.GetDouble() : (double?)null);
+        pedido.TryGetProperty("altoPx", out var a) && a.ValueKind == JsonValueKind.Number ? a.GetDouble() : null);
 
     private async Task<CoreWebView2PrintStatus> Imprimir(AjustesDeImpresion a) =>
         await _web.PrintAsync(ArmarAjustes(_web.Environment, a));
