@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace WeldeRen.Escritorio;
 
 /// <summary>
-/// Impresoras locales que esta máquina aporta (CDU-51). Las dirige el navegador de
+/// Impresoras locales que esta máquina aporta. Las dirige el navegador de
 /// la central (impresora-red.js) por medio del protocolo: el navegador sigue siendo
 /// quien decide cuándo se imprime, el escritorio sólo reacciona.
 /// </summary>
