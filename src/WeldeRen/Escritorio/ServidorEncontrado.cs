@@ -1,9 +1,7 @@
-using System.Net.Sockets;
-
 namespace WeldeRen.Escritorio;
 
 /// <summary>
 /// Un servidor de weldeRen encontrado en la red local. Las cadenas vienen
-/// sanitizadas de Descubridor.Interpretar, así que son seguras para pintar.
+/// de la respuesta que lee BuscadorDeServidor.Preguntar.
 /// </summary>
 internal sealed record ServidorEncontrado(string Direccion, string Nombre, string Licencia4);
