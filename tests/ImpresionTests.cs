@@ -121,7 +121,7 @@ public sealed class ImpresionTests : IDisposable
             Hoja = new ImpresoraDeHojas { Tamano = "A4", Orientacion = "horizontal", Margenes = "ninguno" },
         });
 
-        Assert.Equal(("Tickets", 80, 5), (c.Ticket.Impresora, c.Ticket.AnchoMm, c.Ticket.Copias));
+        Assert.Equal(("Tickets", 80, ImpresionLocal.MaximoDeCopias), (c.Ticket.Impresora, c.Ticket.AnchoMm, c.Ticket.Copias));
         Assert.Equal(("carta", "horizontal", "ninguno"), (c.Hoja.Tamano, c.Hoja.Orientacion, c.Hoja.Margenes));
         Assert.Equal(1, ImpresionLocal.Revisar(new ConfigDeImpresoras { Ticket = new ImpresoraDeTickets { Copias = 0 } }).Ticket.Copias);
         Assert.Equal("normales", ImpresionLocal.Revisar(null).Hoja.Margenes);
@@ -176,7 +176,7 @@ public sealed class ImpresionTests : IDisposable
         Assert.Equal(("Hojas", 1, CoreWebView2PrintOrientation.Landscape), (ajustes.PrinterName, ajustes.Copies, ajustes.Orientation));
         Assert.Equal(8.5, ajustes.PageWidth, 6);
         Assert.Equal(11, ajustes.PageHeight, 6);
-        Assert.All(new[] { ajustes.MarginLeft, ajustes.MarginRight, ajustes.MarginTop, ajustes.MarginBottom }, m => Assert.Equal(10 / 25.4, m, 6));
+        Assert.All(new[] { ajustes.MarginLeft, ajustes.MarginRight, ajustes.MarginTop, ajustes.MarginBottom }, m => Assert.Equal(10 / ImpresionLocal.MmPorPulgada, m, 6));
         Assert.False(ajustes.ShouldPrintHeaderAndFooter);
     }
 }
